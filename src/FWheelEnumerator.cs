@@ -330,7 +330,7 @@ namespace FWLogBeta
             else if (strSymbolicLinkName.ToUpper().Contains("VID_0EB7&PID_0197"))
             {
                 FwType = FW_FILTER_USB_WHEELTYPE.PWC;
-                strHardwareID = "VID_0EB7&PID_0011";
+                strHardwareID = "VID_0EB7&PID_0197";
                 bRetVal = true;
             }
 
