@@ -387,9 +387,7 @@ void *RegisterDeviceNotificationW(void *hwnd, const DEV_BROADCAST_DEVICEINTERFAC
         fail(ERROR_INVALID_PARAMETER);
         return NULL;
     }
-    if (filter->dbcc_devicetype != DBT_DEVTYP_DEVICEINTERFACE)
-        return malloc(1);
-    if (memcmp(&filter->dbcc_classguid, &HID_GUID, sizeof HID_GUID) != 0)
+    if (filter->dbcc_devicetype != DBT_DEVTYP_DEVICEINTERFACE || memcmp(&filter->dbcc_classguid, &HID_GUID, sizeof HID_GUID) != 0)
         return malloc(1);
 
     pthread_mutex_lock(&g_lock);
