@@ -164,6 +164,14 @@ static void report(const char *path, const char *text)
     fclose(f);
 }
 
+/* Copies an ASCII text with its NUL into a UTF-16 buffer */
+static void widen(uint16_t *out, const char *text)
+{
+    do
+        *out++ = (unsigned char)*text;
+    while (*text++);
+}
+
 static int fail(int error)
 {
     errno = error;      /* Mono reads errno as the last Win32 error */
@@ -273,8 +281,7 @@ int DeviceIoControl(HANDLE h, uint32_t code, void *in, uint32_t in_size, uint16_
         length = strlen(name) + 1;
         if (!out || out_size < length * 2)
             return fail(ERROR_INSUFFICIENT_BUFFER);
-        for (size_t c = 0; c < length; c++)
-            out[c] = (unsigned char)name[c];
+        widen(out, name);
         *returned = length * 2;
         return 1;
 
@@ -305,8 +312,7 @@ uint32_t FormatMessageW(uint32_t flags, const void *source, uint32_t id, uint32_
         length = snprintf(text, sizeof text, "%s\r\n", messages[m].text);
         if (length >= size)
             return fail(ERROR_INSUFFICIENT_BUFFER);
-        for (size_t c = 0; c <= length; c++)
-            buffer[c] = (unsigned char)text[c];
+        widen(buffer, text);
         return length;
     }
     return fail(317);   /* ERROR_MR_MID_NOT_FOUND */
@@ -338,8 +344,7 @@ static void post_device_change(void *hwnd, uintptr_t event, const char *path)
         broadcast->dbcc_size = sizeof *broadcast + 2 * length;
         broadcast->dbcc_devicetype = DBT_DEVTYP_DEVICEINTERFACE;
         broadcast->dbcc_classguid = HID_GUID;
-        for (size_t c = 0; c < length; c++)
-            broadcast->dbcc_name[c] = (unsigned char)path[c];
+        widen(broadcast->dbcc_name, path);
         MONO(void *, mono_runtime_invoke, void *, void *, void **, void **)(method, NULL, args, &exc);
     }
     MONO(void, mono_method_desc_free, void *)(desc);
