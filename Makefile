@@ -7,8 +7,9 @@ XVFB = $(if $(DISPLAY),,xvfb-run -a)
 
 # The stand-in's devices, driver registry data and report log, laid into the folder $(1)
 lay = mkdir -p $(1) && cp -r stubs/registry stubs/devices.txt $(1)/ && touch $(1)/reports.log
+# The stand-in's device thread calls into Mono from C, so Mono stops its threads by signal
 env = LD_PRELOAD=$(STUB)/libfwstub.so LD_LIBRARY_PATH=$(STUB) MONO_REGISTRY_PATH=$(1)/registry \
-      FWSTUB_DEVICES=$(1)/devices.txt FWSTUB_REPORTS=$(1)/reports.log
+      FWSTUB_DEVICES=$(1)/devices.txt FWSTUB_REPORTS=$(1)/reports.log MONO_THREADS_SUSPEND=preemptive
 
 .PHONY: test run
 
