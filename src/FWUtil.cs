@@ -93,7 +93,12 @@ namespace FWLogBeta
 
                 byte[] plainTextBytes = new byte[cipherTextBytes.Length]; 
 
-                int decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length); 
+                int decryptedByteCount = 0;
+                int iBytesRead;
+                while ((iBytesRead = cryptoStream.Read(plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+                {
+                    decryptedByteCount += iBytesRead;
+                }
                 memoryStream.Close(); 
                 cryptoStream.Close(); 
 

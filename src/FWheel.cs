@@ -99,6 +99,7 @@ namespace FWLogBeta
             RegistryKey iRegistryKey = LocalMachine.OpenSubKey(m_RegistryHardwareKeyName);
 
             m_nWheelRotation = Convert.ToUInt32(iRegistryKey.GetValue("WheelRotation"));
+            iRegistryKey.Close();
         }
 
         private void RetrieveSettingsFromRegistry()
@@ -115,6 +116,7 @@ namespace FWLogBeta
             m_iRimType = (FW_FILTER_USB_RIMTYPE)iRegistryKey.GetValue("RimType");
             m_iWheelType = (FW_FILTER_USB_WHEELTYPE)iRegistryKey.GetValue("WheelType");
             m_nWheelRotation = Convert.ToUInt32(iRegistryKey.GetValue("WheelRotation"));
+            iRegistryKey.Close();
 
             string sWheelRim = "";
 
@@ -274,8 +276,8 @@ namespace FWLogBeta
 
                 bStatus = Win32.DeviceIoControl(iDriverHandle, FWConstants.IOCTL_FW_FILTER_USB_REGISTRY_SETTINGS_RELOAD, IntPtr.Zero, 0, IntPtr.Zero, 0, ref iBytesReturned, IntPtr.Zero);
                 CDORelease();
-                iDriverHandle.Close();
             }
+            iDriverHandle.Close();
             return bStatus;
         }
         private bool GetHardwareKeyName()
@@ -311,9 +313,9 @@ namespace FWLogBeta
 
 
                 CDORelease();
-                iDriverHandle.Close();
                 Marshal.FreeHGlobal(pOutFilter);
             }
+            iDriverHandle.Close();
             return bStatus;
         }
 
@@ -395,6 +397,7 @@ namespace FWLogBeta
             RegistryKey iRegistryKey = LocalMachine.OpenSubKey(m_RegistryHardwareKeyName, true);
 
             iRegistryKey.SetValue(sValueName, iValue);
+            iRegistryKey.Close();
         }
 
         public void SetWheelRotation(int iValue)
@@ -409,6 +412,7 @@ namespace FWLogBeta
             // effect. m_nWheelRotation is not updated here; call ReloadRegistrySettings to refresh
             // WheelRotation.
             iRegistryKey.SetValue("WheelRotation", iValue);
+            iRegistryKey.Close();
 
             ControlDeviceRegistryReload();
         }
@@ -640,7 +644,9 @@ namespace FWLogBeta
                 RegistryKey LocalMachine = Registry.LocalMachine;
                 RegistryKey iRegistryKey = LocalMachine.OpenSubKey(m_RegistryHardwareKeyName);
 
-                FW_FILTER_USB_RIMTYPE iRimType = (FW_FILTER_USB_RIMTYPE)iRegistryKey.GetValue("RimType");
+                object oRimType = iRegistryKey.GetValue("RimType");
+                iRegistryKey.Close();
+                FW_FILTER_USB_RIMTYPE iRimType = (FW_FILTER_USB_RIMTYPE)oRimType;
 
                 if (m_iRimType != iRimType)
                 {
@@ -681,7 +687,9 @@ namespace FWLogBeta
                 RegistryKey LocalMachine = Registry.LocalMachine;
                 RegistryKey iRegistryKey = LocalMachine.OpenSubKey(m_RegistryHardwareKeyName);
 
-                FW_FILTER_USB_RIMTYPE iRimType = (FW_FILTER_USB_RIMTYPE)iRegistryKey.GetValue("RimType");
+                object oRimType = iRegistryKey.GetValue("RimType");
+                iRegistryKey.Close();
+                FW_FILTER_USB_RIMTYPE iRimType = (FW_FILTER_USB_RIMTYPE)oRimType;
 
                 if (m_iRimType != iRimType)
                 {

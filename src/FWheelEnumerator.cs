@@ -206,6 +206,8 @@ namespace FWLogBeta
 
             if (!bSuccess)
             {
+                FWHid.UnsubscribeDeviceHandle(devNotificationHandle);
+                sfileHandle.Close();
                 return;
             }
             
