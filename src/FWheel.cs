@@ -23,7 +23,7 @@ namespace FWLogBeta
         protected SafeFileHandle        m_DeviceHandleWrite;
 
         protected FileStream            m_fileStreamDeviceData;
-        protected IntPtr                m_hDeviceHandle;
+        protected IntPtr                m_hDeviceNotification;
         protected string                m_strSymbolicLinkName;
         protected string                m_strHardwareId;
 
@@ -740,8 +740,8 @@ namespace FWLogBeta
         }
         public IntPtr DeviceNotificationHandle
         {
-            get { return m_hDeviceHandle; }
-            set { m_hDeviceHandle = value; }
+            get { return m_hDeviceNotification; }
+            set { m_hDeviceNotification = value; }
         }
 
         public FW_DEVICE_MODEL WheelModel
