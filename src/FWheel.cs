@@ -431,14 +431,14 @@ namespace FWLogBeta
                 // The 9 LEDs form a bitmask. Byte 5 carries bit 8 and byte 6 carries bits 0–7.
                 // Filling runs from bit 8 down: the first step sends 0x01,0x00 (mask 0x100), and
                 // the last step sends 0x01,0xFF (mask 0x1FF).
-                ushort hexValue = (ushort)((ushort)1 << i);
+                ushort iLedBit = (ushort)((ushort)1 << i);
 
-                iLedActive |= hexValue;
+                iLedActive |= iLedBit;
 
-                byte byte1_v = (byte)((iLedActive) & 0xFF);
-                byte byte2_v = (byte)((iLedActive >> 8));
+                byte iLowByte = (byte)((iLedActive) & 0xFF);
+                byte iHighByte = (byte)((iLedActive >> 8));
 
-                SendCommand(0x00, 0xF8, 9, 8, byte2_v, (byte)byte1_v, 0x00, 0x00);
+                SendCommand(0x00, 0xF8, 9, 8, iHighByte, (byte)iLowByte, 0x00, 0x00);
                 System.Threading.Thread.Sleep(50);
             }
             for (int i = 0; i < 3; i++)
@@ -456,14 +456,14 @@ namespace FWLogBeta
 
                 // Clearing runs from bit 0 upward, the reverse of the fill. Each step also clears
                 // bits 9–15, which the flash loop set with 0xFF,0xFF.
-                ushort hexValue = (ushort)((ushort)1 << i);
+                ushort iLedBit = (ushort)((ushort)1 << i);
 
-                iLedActive &= (ushort)~hexValue;
+                iLedActive &= (ushort)~iLedBit;
 
-                byte byte1_v = (byte)((iLedActive) & 0xFF);
-                byte byte2_v = (byte)((iLedActive >> 8));
+                byte iLowByte = (byte)((iLedActive) & 0xFF);
+                byte iHighByte = (byte)((iLedActive >> 8));
 
-                SendCommand(0x00, 0xF8, 9, 8, byte2_v, (byte)byte1_v, 0x00, 0x00);
+                SendCommand(0x00, 0xF8, 9, 8, iHighByte, (byte)iLowByte, 0x00, 0x00);
                 System.Threading.Thread.Sleep(50);
             }
 
