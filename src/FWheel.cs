@@ -360,7 +360,7 @@ namespace FWLogBeta
             Marshal.WriteByte(lpBuffer, 6, Byte7);
             Marshal.WriteByte(lpBuffer, 7, Byte8);
 
-            bStatus = Win32.WriteFile(m_DeviceHandleWrite, (IntPtr)lpBuffer, (uint)nNumberOfBytesToWrite, ref lpNumberOfBytesWritten, (IntPtr)(IntPtr.Zero));
+            bStatus = Win32.WriteFile(m_DeviceHandleWrite, lpBuffer, (uint)nNumberOfBytesToWrite, ref lpNumberOfBytesWritten, IntPtr.Zero);
 
             Marshal.FreeHGlobal(lpBuffer);
             lpBuffer = new IntPtr();
@@ -431,23 +431,23 @@ namespace FWLogBeta
                 // The 9 LEDs form a bitmask. Byte 5 carries bit 8 and byte 6 carries bits 0–7.
                 // Filling runs from bit 8 down: the first step sends 0x01,0x00 (mask 0x100), and
                 // the last step sends 0x01,0xFF (mask 0x1FF).
-                ushort iLedBit = (ushort)((ushort)1 << i);
+                ushort iLedBit = (ushort)(1 << i);
 
                 iLedActive |= iLedBit;
 
-                byte iLowByte = (byte)((iLedActive) & 0xFF);
-                byte iHighByte = (byte)((iLedActive >> 8));
+                byte iLowByte = (byte)(iLedActive & 0xFF);
+                byte iHighByte = (byte)(iLedActive >> 8);
 
-                SendCommand(0x00, 0xF8, 9, 8, iHighByte, (byte)iLowByte, 0x00, 0x00);
+                SendCommand(0x00, 0xF8, 9, 8, iHighByte, iLowByte, 0x00, 0x00);
                 System.Threading.Thread.Sleep(50);
             }
             for (int i = 0; i < 3; i++)
             {
-                SendCommand(0x00, 0xF8, 9, 8, (byte)0xFF, (byte)0xFF, 0x00, 0x00);
+                SendCommand(0x00, 0xF8, 9, 8, 0xFF, 0xFF, 0x00, 0x00);
                 System.Threading.Thread.Sleep(150);
-                SendCommand(0x00, 0xF8, 9, 8, (byte)0, (byte)0, 0x00, 0x00);
+                SendCommand(0x00, 0xF8, 9, 8, 0, 0, 0x00, 0x00);
                 System.Threading.Thread.Sleep(150);
-                SendCommand(0x00, 0xF8, 9, 8, (byte)0xFF, (byte)0xFF, 0x00, 0x00);
+                SendCommand(0x00, 0xF8, 9, 8, 0xFF, 0xFF, 0x00, 0x00);
                 System.Threading.Thread.Sleep(150);
             }
             System.Threading.Thread.Sleep(200);
@@ -456,14 +456,14 @@ namespace FWLogBeta
 
                 // Clearing runs from bit 0 upward, the reverse of the fill. Each step also clears
                 // bits 9–15, which the flash loop set with 0xFF,0xFF.
-                ushort iLedBit = (ushort)((ushort)1 << i);
+                ushort iLedBit = (ushort)(1 << i);
 
                 iLedActive &= (ushort)~iLedBit;
 
-                byte iLowByte = (byte)((iLedActive) & 0xFF);
-                byte iHighByte = (byte)((iLedActive >> 8));
+                byte iLowByte = (byte)(iLedActive & 0xFF);
+                byte iHighByte = (byte)(iLedActive >> 8);
 
-                SendCommand(0x00, 0xF8, 9, 8, iHighByte, (byte)iLowByte, 0x00, 0x00);
+                SendCommand(0x00, 0xF8, 9, 8, iHighByte, iLowByte, 0x00, 0x00);
                 System.Threading.Thread.Sleep(50);
             }
 
@@ -475,23 +475,23 @@ namespace FWLogBeta
         /// </summary>
         public void WheelRp1xLedTest()
         {
-            SendCommand(0x00, 0xF8, 9, 8, (byte)0x01, (byte)0xC0, 0x00, 0x00);
+            SendCommand(0x00, 0xF8, 9, 8, 0x01, 0xC0, 0x00, 0x00);
             System.Threading.Thread.Sleep(1000);
-            SendCommand(0x00, 0xF8, 9, 8, (byte)0x00, (byte)0x08, 0x00, 0x00);
+            SendCommand(0x00, 0xF8, 9, 8, 0x00, 0x08, 0x00, 0x00);
             System.Threading.Thread.Sleep(1000);
-            SendCommand(0x00, 0xF8, 9, 8, (byte)0x00, (byte)0x01, 0x00, 0x00);
+            SendCommand(0x00, 0xF8, 9, 8, 0x00, 0x01, 0x00, 0x00);
             System.Threading.Thread.Sleep(1000);
-            SendCommand(0x00, 0xF8, 9, 8, (byte)0x01, (byte)0xFF, 0x00, 0x00);
+            SendCommand(0x00, 0xF8, 9, 8, 0x01, 0xFF, 0x00, 0x00);
             System.Threading.Thread.Sleep(1000);
-            SendCommand(0x00, 0xF8, 9, 8, (byte)0x00, (byte)0x00, 0x00, 0x00);
+            SendCommand(0x00, 0xF8, 9, 8, 0x00, 0x00, 0x00, 0x00);
         }
        
         public void WheelVibrationTest()
         {
             // The last byte switches vibration: 1 starts it and 0 stops it, 1 s later.
-            SendCommand(0x00, 0xF8, 9, 1, (byte)0x03, (byte)0xFF, (byte)0xFF, 0x01);
+            SendCommand(0x00, 0xF8, 9, 1, 0x03, 0xFF, 0xFF, 0x01);
             System.Threading.Thread.Sleep(1000);
-            SendCommand(0x00, 0xF8, 9, 1, (byte)0x03, (byte)0xFF, (byte)0xFF, 0x00);                
+            SendCommand(0x00, 0xF8, 9, 1, 0x03, 0xFF, 0xFF, 0x00);                
         }
 
         public void WheelBaseCswLedTest()
@@ -561,7 +561,7 @@ namespace FWLogBeta
             int Value = 0;
             int i = 0;
 
-            SendCommand(0x00, 0xF8, 9, 1, 0x02, (byte)0x00, (byte)0x00, (byte)0x00);
+            SendCommand(0x00, 0xF8, 9, 1, 0x02, 0x00, 0x00, 0x00);
 
             Value = 0;
 
@@ -571,7 +571,7 @@ namespace FWLogBeta
                 // reset before each byte so the fill starts from zero.
                 Value += (int)Math.Pow(2, i);
                 System.Threading.Thread.Sleep(78);
-                SendCommand(0x00, 0xF8, 9, 1, 0x02, (byte)Value, (byte)0x00, (byte)0x00);
+                SendCommand(0x00, 0xF8, 9, 1, 0x02, (byte)Value, 0x00, 0x00);
             }
             Value = 0;
 
@@ -579,7 +579,7 @@ namespace FWLogBeta
             {
                 Value += (int)Math.Pow(2, i);
                 System.Threading.Thread.Sleep(78);
-                SendCommand(0x00, 0xF8, 9, 1, 0x02, (byte)0xFF, (byte)Value, (byte)0x00);
+                SendCommand(0x00, 0xF8, 9, 1, 0x02, 0xFF, (byte)Value, 0x00);
             }
             Value = 0;
 
@@ -587,16 +587,16 @@ namespace FWLogBeta
             {
                 Value += (int)Math.Pow(2, i);
                 System.Threading.Thread.Sleep(78);
-                SendCommand(0x00, 0xF8, 9, 1, 0x02, (byte)0xFF, (byte)0xFF, (byte)Value);
+                SendCommand(0x00, 0xF8, 9, 1, 0x02, 0xFF, 0xFF, (byte)Value);
             }
 
             for (i = 0; i < 3; i++)
             {
-                SendCommand(0x00, 0xF8, 9, 1, 0x02, (byte)0xFF, (byte)0xFF, (byte)0xFF);
+                SendCommand(0x00, 0xF8, 9, 1, 0x02, 0xFF, 0xFF, 0xFF);
                 System.Threading.Thread.Sleep(110);
-                SendCommand(0x00, 0xF8, 9, 1, 0x02, (byte)0, (byte)0, (byte)0);
+                SendCommand(0x00, 0xF8, 9, 1, 0x02, 0, 0, 0);
                 System.Threading.Thread.Sleep(110);
-                SendCommand(0x00, 0xF8, 9, 1, 0x02, (byte)0xFF, (byte)0xFF, (byte)0xFF);
+                SendCommand(0x00, 0xF8, 9, 1, 0x02, 0xFF, 0xFF, 0xFF);
                 System.Threading.Thread.Sleep(110);
             }
 
@@ -609,7 +609,7 @@ namespace FWLogBeta
                 // in reverse order of filling.
                 Value = (int)Math.Pow(2, i) - 1;
 
-                SendCommand(0x00, 0xF8, 9, 1, 0x02, (byte)0xFF, (byte)0xFF, (byte)Value);
+                SendCommand(0x00, 0xF8, 9, 1, 0x02, 0xFF, 0xFF, (byte)Value);
             }
             Value = 0;
 
@@ -619,7 +619,7 @@ namespace FWLogBeta
 
                 Value = (int)Math.Pow(2, i) - 1;
 
-                SendCommand(0x00, 0xF8, 9, 1, 0x02, (byte)0xFF, (byte)Value, (byte)0x00);
+                SendCommand(0x00, 0xF8, 9, 1, 0x02, 0xFF, (byte)Value, 0x00);
             }
             Value = 0;
 
@@ -629,7 +629,7 @@ namespace FWLogBeta
 
                 Value = (int)Math.Pow(2, i) - 1;
 
-                SendCommand(0x00, 0xF8, 9, 1, 0x02, (byte)Value, (byte)0x00, (byte)0x00);
+                SendCommand(0x00, 0xF8, 9, 1, 0x02, (byte)Value, 0x00, 0x00);
             }
         }
 
