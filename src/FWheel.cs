@@ -95,8 +95,7 @@ namespace FWLogBeta
             if (m_RegistryHardwareKeyName == "")
                  return;
 
-            RegistryKey LocalMachine = Registry.LocalMachine;
-            RegistryKey iRegistryKey = LocalMachine.OpenSubKey(m_RegistryHardwareKeyName);
+            RegistryKey iRegistryKey = Registry.LocalMachine.OpenSubKey(m_RegistryHardwareKeyName);
 
             m_nWheelRotation = Convert.ToUInt32(iRegistryKey.GetValue("WheelRotation"));
             iRegistryKey.Close();
@@ -107,8 +106,7 @@ namespace FWLogBeta
             if (m_RegistryHardwareKeyName == "")
                 return;
 
-            RegistryKey LocalMachine = Registry.LocalMachine;
-            RegistryKey iRegistryKey = LocalMachine.OpenSubKey(m_RegistryHardwareKeyName);
+            RegistryKey iRegistryKey = Registry.LocalMachine.OpenSubKey(m_RegistryHardwareKeyName);
 
             // Casting the boxed value unboxes it, so RimType and WheelType must be stored as
             // DWORDs. A missing value throws here. A missing WheelRotation reads as 0 through
@@ -298,7 +296,7 @@ namespace FWLogBeta
                 bStatus = Win32.DeviceIoControl(iDriverHandle,
                                         FWConstants.IOCTL_FW_FILTER_USB_REGISTRY_HARDWARE_KEYNAME_GET,
                                         IntPtr.Zero, 0,
-                                        pOutFilter, (uint)Marshal.SizeOf(iOutFilter),
+                                        pOutFilter, (uint)cbOutFilterSize,
                                         ref iBytesReturned, IntPtr.Zero);
                 if (bStatus)
                 {
@@ -363,7 +361,6 @@ namespace FWLogBeta
             bStatus = Win32.WriteFile(m_DeviceHandleWrite, lpBuffer, (uint)nNumberOfBytesToWrite, ref lpNumberOfBytesWritten, IntPtr.Zero);
 
             Marshal.FreeHGlobal(lpBuffer);
-            lpBuffer = new IntPtr();
 
             return bStatus;
         }
@@ -374,8 +371,6 @@ namespace FWLogBeta
         /// </summary>
         public bool UpdateFFBSettings(bool bEnable, int iOverallStrength, int iDamperStrength, int iSpringStrength, int iConstantStrength, bool AllowGames)
         {
-            bool bStatus = true;
-
             RegistrySettingsSet("EnableFFB", Convert.ToInt32(bEnable));
 
             RegistrySettingsSet("OverallStrength", iOverallStrength);
@@ -384,7 +379,7 @@ namespace FWLogBeta
             RegistrySettingsSet("ConstantStrength", iConstantStrength);
             RegistrySettingsSet("AllowGamesToModifyFFB", Convert.ToInt32(AllowGames));
 
-            return bStatus;
+            return true;
         }
 
         private void RegistrySettingsSet(string sValueName, int iValue)
@@ -392,9 +387,8 @@ namespace FWLogBeta
             if (m_RegistryHardwareKeyName == "")
                 return;
 
-            RegistryKey LocalMachine = Registry.LocalMachine;
             // This opens the key for writing under HKLM.
-            RegistryKey iRegistryKey = LocalMachine.OpenSubKey(m_RegistryHardwareKeyName, true);
+            RegistryKey iRegistryKey = Registry.LocalMachine.OpenSubKey(m_RegistryHardwareKeyName, true);
 
             iRegistryKey.SetValue(sValueName, iValue);
             iRegistryKey.Close();
@@ -405,8 +399,7 @@ namespace FWLogBeta
             if (m_RegistryHardwareKeyName == "")
                 return;
 
-            RegistryKey LocalMachine = Registry.LocalMachine;
-            RegistryKey iRegistryKey = LocalMachine.OpenSubKey(m_RegistryHardwareKeyName, true);
+            RegistryKey iRegistryKey = Registry.LocalMachine.OpenSubKey(m_RegistryHardwareKeyName, true);
 
             // The stored value is a DWORD. The driver is then told to reload so the change takes
             // effect. m_nWheelRotation is not updated here; call ReloadRegistrySettings to refresh
@@ -563,8 +556,6 @@ namespace FWLogBeta
 
             SendCommand(0x00, 0xF8, 9, 1, 0x02, 0x00, 0x00, 0x00);
 
-            Value = 0;
-
             for (i = 7; i >= 0; i--)
             {
                 // The shared three-byte pattern grows from bit 7 down: 0x80, 0xC0 … 0xFF. Value is
@@ -611,7 +602,6 @@ namespace FWLogBeta
 
                 SendCommand(0x00, 0xF8, 9, 1, 0x02, 0xFF, 0xFF, (byte)Value);
             }
-            Value = 0;
 
             for (i = 7; i >= 0; i--)
             {
@@ -621,7 +611,6 @@ namespace FWLogBeta
 
                 SendCommand(0x00, 0xF8, 9, 1, 0x02, 0xFF, (byte)Value, 0x00);
             }
-            Value = 0;
 
             for (i = 7; i >= 0; i--)
             {
@@ -641,8 +630,7 @@ namespace FWLogBeta
 
             try
             {
-                RegistryKey LocalMachine = Registry.LocalMachine;
-                RegistryKey iRegistryKey = LocalMachine.OpenSubKey(m_RegistryHardwareKeyName);
+                RegistryKey iRegistryKey = Registry.LocalMachine.OpenSubKey(m_RegistryHardwareKeyName);
 
                 object oRimType = iRegistryKey.GetValue("RimType");
                 iRegistryKey.Close();
@@ -684,8 +672,7 @@ namespace FWLogBeta
 
             try
             {
-                RegistryKey LocalMachine = Registry.LocalMachine;
-                RegistryKey iRegistryKey = LocalMachine.OpenSubKey(m_RegistryHardwareKeyName);
+                RegistryKey iRegistryKey = Registry.LocalMachine.OpenSubKey(m_RegistryHardwareKeyName);
 
                 object oRimType = iRegistryKey.GetValue("RimType");
                 iRegistryKey.Close();

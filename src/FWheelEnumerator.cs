@@ -13,14 +13,12 @@ namespace FWLogBeta
     public class FWheelEnumerator
     {
         protected List<FWheel> m_FWheelList;
-        protected FWheel m_fw;
         protected IntPtr m_frmMainHandle;
         protected IntPtr m_hDeviceInterface;
 
         public FWheelEnumerator(IntPtr hFrmMainHandle)
         {
             m_FWheelList = new List<FWheel>();                    // Create the wheel list
-            m_fw = new FWheel();                                  // Create a temporary wheel
             m_hDeviceInterface = IntPtr.Zero;                     // Clear the device interface handle
             m_frmMainHandle = hFrmMainHandle;
 
@@ -65,8 +63,7 @@ namespace FWLogBeta
                         }
 
                         // Extract the handle to the device.
-                        Win32.DEV_BROADCAST_HANDLE deviceHandle = new Win32.DEV_BROADCAST_HANDLE();
-                        deviceHandle = (Win32.DEV_BROADCAST_HANDLE)Marshal.PtrToStructure(msg.LParam, typeof(Win32.DEV_BROADCAST_HANDLE));
+                        Win32.DEV_BROADCAST_HANDLE deviceHandle = (Win32.DEV_BROADCAST_HANDLE)Marshal.PtrToStructure(msg.LParam, typeof(Win32.DEV_BROADCAST_HANDLE));
                         IntPtr pONotification = deviceHandle.dbch_handle;
 
                         // Find the associated unplugged device
@@ -75,7 +72,6 @@ namespace FWLogBeta
                             if (pONotification == fw.DeviceHandle.DangerousGetHandle())
                             {
                                 UnregisterDevice(fw.SymbolicLinkName);            // Remove The Device                                
-                                pONotification = IntPtr.Zero;                       // Release device notification handle
                                 break;
                             }
                         }
@@ -215,8 +211,7 @@ namespace FWLogBeta
                                                                  
             if (fw_hid.Capabilities.InputReportByteLength > 0)
             {
-                byte[] inputBuffer = new byte[fw_hid.Capabilities.InputReportByteLength];
-                fdev.FileStreamDeviceData = new FileStream(sfileHandle, FileAccess.Read, inputBuffer.Length, true);
+                fdev.FileStreamDeviceData = new FileStream(sfileHandle, FileAccess.Read, fw_hid.Capabilities.InputReportByteLength, true);
             }
             
             fdev.DeviceHandle = sfileHandle;                                    // File Handle
