@@ -447,8 +447,7 @@ namespace FWLogBeta
             for (int i = 0; i < iLedsCount; i++)
             {
 
-                // Clearing runs from bit 0 upward, the reverse of the fill. Each step also clears
-                // bits 9–15, which the flash loop set with 0xFF,0xFF.
+                // Clearing runs from bit 0 upward, the reverse of the fill.
                 ushort iLedBit = (ushort)(1 << i);
 
                 iLedActive &= (ushort)~iLedBit;

@@ -64,12 +64,12 @@ namespace FWLogBeta
 
                         // Extract the handle to the device.
                         Win32.DEV_BROADCAST_HANDLE deviceHandle = (Win32.DEV_BROADCAST_HANDLE)Marshal.PtrToStructure(msg.LParam, typeof(Win32.DEV_BROADCAST_HANDLE));
-                        IntPtr pONotification = deviceHandle.dbch_handle;
+                        IntPtr hDevice = deviceHandle.dbch_handle;
 
                         // Find the associated unplugged device
                         foreach (FWheel fw in m_FWheelList)
                         {
-                            if (pONotification == fw.DeviceHandle.DangerousGetHandle())
+                            if (hDevice == fw.DeviceHandle.DangerousGetHandle())
                             {
                                 UnregisterDevice(fw.SymbolicLinkName);            // Remove The Device                                
                                 break;
